@@ -43,9 +43,12 @@ namespace KalendarzOutlook
 
         private static Dictionary<string, Dictionary<string, string>> ReadLanguages()
         {
+            // DataContractJsonSerializer keeps the leading and trailing spaces of the keys, which
+            // the prefix and suffix texts need; Mono's JavaScriptSerializer trims them.
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("I18n.languages.json"))
-            using (var reader = new StreamReader(stream, Encoding.UTF8))
-                return new JavaScriptSerializer().Deserialize<Dictionary<string, Dictionary<string, string>>>(reader.ReadToEnd());
+                return (Dictionary<string, Dictionary<string, string>>)new System.Runtime.Serialization.Json.DataContractJsonSerializer(
+                    typeof(Dictionary<string, Dictionary<string, string>>),
+                    new System.Runtime.Serialization.Json.DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true }).ReadObject(stream);
         }
 
         private static bool IsSupported(string value)
