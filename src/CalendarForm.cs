@@ -155,7 +155,7 @@ public sealed class CalendarForm : Form {
             // view scrolls to HourGridStart+480, and before 1:00 Math.Max keeps the offset at
             // HourGridStart.
             refreshButton.Enabled=hasSavedAccount;BeginInvoke(new Action(()=>{if(!surface.ListView)scroll.AutoScrollPosition=new Point(0,surface.HourGridStart+Math.Max(0,(DateTime.Now.Hour-1)*60));LoadEvents();}));};
-        Resize+=delegate{ResizeSurface();};
+        scroll.Resize+=delegate{ResizeSurface();};
         // Choosing today turns followToday back on; any other date turns it off.
         startPicker.ValueChanged+=delegate{followToday=startPicker.Value.Date==DateTime.Today;if(!loadingInitialConfig)LoadEvents();};
         daysForward.ValueChanged+=delegate{if(loadingInitialConfig)return;ResizeSurface();SaveDisplayConfig();LoadEvents();};
