@@ -263,8 +263,9 @@ public sealed class CalendarForm : Form {
 
     private async void UpdateApplication(bool chooseFile)
     {
-        // Refused while an update is running or any owned dialog is open.
-        if(updatingApplication || OwnedForms.Length>0)return;
+        // Refused while an update is running or any owned dialog is open; Mono keeps a closed
+        // message box among the owned forms, hidden.
+        if(updatingApplication || Array.Exists(OwnedForms,opened=>opened.Visible))return;
         // preparedPath is discarded in finally unless keepUpdate shows the helper was started with
         // it.
         startupUpdateCheck.Suppress();updateBalloonActive=false;updatingApplication=true;string preparedPath=null;bool keepUpdate=false;

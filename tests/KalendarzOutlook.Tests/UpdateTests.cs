@@ -191,6 +191,10 @@ namespace KalendarzOutlook.Tests
                 var message = Ui.Dialog<Form>("Aktualizacja");
                 Ui.Run(() => message.Close());
                 Ui.WaitFor(() => item.Text == "Sprawdź na serwerze", "the menu to reset");
+                // The closed message box does not block the next check.
+                Ui.Post(() => item.PerformClick());
+                message = Ui.Dialog<Form>("Aktualizacja");
+                Ui.Run(() => message.Close());
             }
             finally { Ui.Close(form); }
         }
