@@ -6,7 +6,7 @@
 set -euo pipefail
 root=$(cd "$(dirname "$0")/../.." && pwd)
 need=()
-for pair in mono:mono-complete cert-sync:ca-certificates-mono Xvfb:xvfb gcc:gcc node:nodejs python3:python3 openssl:openssl; do
+for pair in mono:mono-complete cert-sync:ca-certificates-mono Xvfb:xvfb gcc:gcc node:nodejs python3:python3 openssl:openssl pgrep:procps; do
   command -v "${pair%%:*}" >/dev/null || need+=("${pair#*:}")
 done
 [ -e /usr/lib/mono/4.5/mscorlib.dll ] || need+=(mono-complete)
