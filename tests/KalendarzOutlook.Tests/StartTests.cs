@@ -29,5 +29,21 @@ namespace KalendarzOutlook.Tests
             }
             finally { Ui.Close(form); }
         }
+
+        [Fact]
+        public void RestoreMessageFromASecondCopyBringsTheHiddenWindowBack()
+        {
+            Ui.Reset();
+            int restore = (int)Ui.Get(typeof(Program), "RestoreMessage");
+            Assert.InRange(restore, 0xC000, 0xFFFF);
+            var form = Ui.Open();
+            try
+            {
+                Ui.Run(() => form.Hide());
+                Ui.Run(() => Ui.Call(form, "WndProc", Message.Create(form.Handle, restore, IntPtr.Zero, IntPtr.Zero)));
+                Assert.True(Ui.Run(() => form.Visible));
+            }
+            finally { Ui.Close(form); }
+        }
     }
 }
