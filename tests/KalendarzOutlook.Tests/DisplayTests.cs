@@ -70,10 +70,14 @@ namespace KalendarzOutlook.Tests
                 var placement = (MonitorPlacement)Ui.Get(form, "monitorPlacement");
                 var windowed = Ui.Run(() => form.Bounds);
                 var screen = Ui.Run(() => Screen.PrimaryScreen);
+                var scroll = (Panel)Ui.Get(form, "scroll");
+                var surface = (ScheduleSurface)Ui.Get(form, "surface");
+                // The grid follows the window's new width.
+                Func<bool> fits = () => surface.Width == Math.Max(scroll.Width - SystemInformation.VerticalScrollBarWidth - 2, 72 + surface.Days * 150);
                 Ui.Run(() => Ui.Call(form, "ProcessCmdKey", new Message(), Keys.F11));
-                Assert.Equal(new object[] { true, FormBorderStyle.None, screen.Bounds }, Ui.Run(() => new object[] { placement.IsFullscreen, form.FormBorderStyle, form.Bounds }));
+                Assert.Equal(new object[] { true, FormBorderStyle.None, screen.Bounds, true }, Ui.Run(() => new object[] { placement.IsFullscreen, form.FormBorderStyle, form.Bounds, fits() }));
                 Ui.Run(() => Ui.Call(form, "ProcessCmdKey", new Message(), Keys.Escape));
-                Assert.Equal(new object[] { false, FormBorderStyle.Sizable, windowed }, Ui.Run(() => new object[] { placement.IsFullscreen, form.FormBorderStyle, form.Bounds }));
+                Assert.Equal(new object[] { false, FormBorderStyle.Sizable, windowed, true }, Ui.Run(() => new object[] { placement.IsFullscreen, form.FormBorderStyle, form.Bounds, fits() }));
                 Ui.Run(() => TrayItem(form, "Pełny ekran").PerformClick());
                 Assert.True(Ui.Run(() => placement.IsFullscreen));
                 Ui.Run(() => { Ui.Call(placement, "ChooseMonitor", screen.DeviceName); placement.SetStartFullscreen(true); });

@@ -153,7 +153,7 @@ namespace Microsoft.Web.WebView2.Core
             foreach (Match script in Regex.Matches(html, @"<script(?![^>]*\bsrc=)[^>]*>([\s\S]*?)</script>", RegexOptions.IgnoreCase))
                 scripts.Add(script.Groups[1].Value);
             if (scripts.Count == 0) return;
-            string runner = Path.Combine(Path.GetTempPath(), "webview2-stand-in-page.js");
+            string runner = Path.Combine(Path.GetTempPath(), "webview2-stand-in-page-" + Process.GetCurrentProcess().Id + ".js");
             using (var source = Assembly.GetExecutingAssembly().GetManifestResourceStream("page.js"))
             using (var target = File.Create(runner)) source.CopyTo(target);
             var start = new ProcessStartInfo("node", "--use-openssl-ca \"" + runner + "\"")
