@@ -9,6 +9,8 @@ bash "$root/stubs/microsoft/setup.sh"
 python3 "$root/stubs/microsoft/server.py" --quiet "$@" &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
+# The program follows the system language; a machine with none set gets its users' Polish.
+case "${LANG:-C}" in C|C.*|POSIX) export LANG=pl_PL.UTF-8 ;; esac
 export LD_LIBRARY_PATH="$root/stubs/user32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_IOMAP=all
 mono "$root/src/bin/Release/net48/KalendarzOutlook.exe" || true
 while pgrep -f 'KalendarzOutlook.exe|updater.exe' >/dev/null; do sleep 2; done

@@ -38,6 +38,14 @@ namespace KalendarzOutlook.Tests
                 var spent = await Assert.ThrowsAsync<MicrosoftSessionException>(() => Ui.RunAsync(() => session.RefreshAsync(token.RefreshToken, CancellationToken.None)));
                 Assert.True(spent.LoginRequired);
                 Assert.Equal("Microsoft wymaga ponownego logowania.", spent.Message);
+                // A callback that carries another state (a forged or replayed answer) is refused.
+                var forged = await Assert.ThrowsAsync<MicrosoftSessionException>(() => Ui.RunAsync(() =>
+                {
+                    var run = session.SignInAsync(CancellationToken.None);
+                    Ui.Call(Ui.Get(Ui.Get(login, "view"), "CoreWebView2"), "Navigate", Callback.AbsoluteUri + "?code=stolen&state=forged");
+                    return run;
+                }));
+                Assert.Equal("Nie udało się potwierdzić logowania. Ponów próbę.", forged.Message);
                 // An authorize request the server refuses comes back with an error, not a code.
                 var refused = new MicrosoftSession("", "common", Callback.AbsoluteUri, login, false);
                 var error = await Assert.ThrowsAsync<MicrosoftSessionException>(() => Ui.RunAsync(() => refused.SignInAsync(CancellationToken.None)));
