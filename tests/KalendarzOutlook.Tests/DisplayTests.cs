@@ -33,14 +33,14 @@ namespace KalendarzOutlook.Tests
                 var surface = (ScheduleSurface)Ui.Get(form, "surface");
                 var auto = (CalendarAutoScroll)Ui.Get(form, "calendarAutoScroll");
                 Func<int> position = () => Ui.Run(() => -scroll.AutoScrollPosition.Y);
-                Ui.Run(() => { surface.Events = new List<CalendarEvent> { new CalendarEvent { Subject = "x", Start = DateTime.Today, End = DateTime.Today.AddHours(1) } }; scroll.AutoScrollPosition = Point.Empty; auto.Configure(true, 2, false); });
-                Thread.Sleep(1200);
+                Ui.Run(() => { surface.Events = new List<CalendarEvent> { new CalendarEvent { Subject = "x", Start = DateTime.Today, End = DateTime.Today.AddHours(1) } }; scroll.AutoScrollPosition = Point.Empty; auto.Configure(true, 3, false); });
+                Thread.Sleep(1500);
                 Ui.Run(() => Ui.Call(surface, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)));
-                Thread.Sleep(1300);
+                Thread.Sleep(2000);
                 Assert.Equal(0, position());
                 int expected = Ui.Run(() => CalendarAutoScroll.NextPosition(0, scroll.DisplayRectangle.Height, scroll.ClientSize.Height));
                 Assert.True(expected > 0);
-                Ui.WaitFor(() => -scroll.AutoScrollPosition.Y != 0, "a jump", 4);
+                Ui.WaitFor(() => -scroll.AutoScrollPosition.Y != 0, "a jump", 6);
                 Assert.Equal(expected, position());
                 Ui.Run(() => auto.Configure(true, 1, true));
                 Ui.WaitFor(() => -scroll.AutoScrollPosition.Y == CalendarAutoScroll.NextPosition(expected, scroll.DisplayRectangle.Height, scroll.ClientSize.Height), "a smooth move", 5);

@@ -190,7 +190,7 @@ namespace KalendarzOutlook.Tests
                 Ui.Post(() => item.PerformClick());
                 var message = Ui.Dialog<Form>("Aktualizacja");
                 Ui.Run(() => message.Close());
-                Ui.WaitFor(() => item.Text == "Sprawdź na serwerze", "the menu to reset");
+                Ui.WaitFor(() => item.Text == "Sprawdź na serwerze" && !(bool)Ui.Get(form, "updatingApplication"), "the check to end");
                 // The closed message box does not block the next check.
                 Ui.Post(() => item.PerformClick());
                 message = Ui.Dialog<Form>("Aktualizacja");
