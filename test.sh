@@ -7,7 +7,8 @@ root=$(cd "$(dirname "$0")" && pwd)
 bash "$root/stubs/microsoft/setup.sh"
 work=$(mktemp -d)
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-dotnet build "$root/src/KalendarzOutlook.csproj" -c Release -nologo -v:q -clp:ErrorsOnly -p:Version=1.29.0.0 -o "$work/newer"
+dotnet build "$root/src/KalendarzOutlook.csproj" -c Release -nologo -v:q -clp:ErrorsOnly -p:Version=1.29.0.0 -o "$work/newer" \
+  -p:IntermediateOutputPath="$work/obj/" -p:BuildProjectReferences=false   # leaves the 1.28 build alone
 dotnet build "$root/tests/KalendarzOutlook.Tests/KalendarzOutlook.Tests.csproj" -c Release -nologo -v:q -clp:ErrorsOnly
 mkdir -p "$work/updates" "$work/home"
 echo '{"value":[]}' > "$work/events.json"

@@ -22,6 +22,14 @@ namespace Microsoft.Web.WebView2.Core
     public class CoreWebView2
     {
         private static readonly HttpClient http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+        /// <summary>page.js, written once per process to a file that node can run.</summary>
+        private static readonly Lazy<string> runner = new Lazy<string>(() =>
+        {
+            string file = Path.Combine(Path.GetTempPath(), "webview2-stand-in-page-" + Process.GetCurrentProcess().Id + ".js");
+            using (var source = Assembly.GetExecutingAssembly().GetManifestResourceStream("page.js"))
+            using (var target = File.Create(file)) source.CopyTo(target);
+            return file;
+        });
         private readonly SynchronizationContext ui = SynchronizationContext.Current;
         private readonly List<Regex> filters = new List<Regex>();
         private ulong lastId, running;
@@ -153,10 +161,7 @@ namespace Microsoft.Web.WebView2.Core
             foreach (Match script in Regex.Matches(html, @"<script(?![^>]*\bsrc=)[^>]*>([\s\S]*?)</script>", RegexOptions.IgnoreCase))
                 scripts.Add(script.Groups[1].Value);
             if (scripts.Count == 0) return;
-            string runner = Path.Combine(Path.GetTempPath(), "webview2-stand-in-page-" + Process.GetCurrentProcess().Id + ".js");
-            using (var source = Assembly.GetExecutingAssembly().GetManifestResourceStream("page.js"))
-            using (var target = File.Create(runner)) source.CopyTo(target);
-            var start = new ProcessStartInfo("node", "--use-openssl-ca \"" + runner + "\"")
+            var start = new ProcessStartInfo("node", "--use-openssl-ca \"" + runner.Value + "\"")
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, CreateNoWindow = true,
                 StandardOutputEncoding = Encoding.UTF8
@@ -197,16 +202,13 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        private static string loaderFolder;
-
-        public string UserDataFolder { get; private set; }
-
-        public static void SetLoaderDllFolderPath(string folderPath) { loaderFolder = folderPath; }
+        /// <summary>The stand-in loads no native loader, so there is nothing to point at.</summary>
+        public static void SetLoaderDllFolderPath(string folderPath) { }
 
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder, CoreWebView2EnvironmentOptions options)
         {
             if (userDataFolder != null) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
+            return Task.FromResult(new CoreWebView2Environment());
         }
 
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream Content, int StatusCode, string ReasonPhrase, string Headers)
