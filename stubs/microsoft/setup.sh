@@ -29,7 +29,9 @@ if [ ! -f "$certs/server.pem" ]; then
 fi
 if ! cmp -s "$certs/ca.pem" /usr/local/share/ca-certificates/kalendarz-stand-in.crt; then
   cp "$certs/ca.pem" /usr/local/share/ca-certificates/kalendarz-stand-in.crt
-  update-ca-certificates >/dev/null 2>&1   # its mono-keystore hook syncs Mono's store
+  update-ca-certificates >/dev/null 2>&1
+  # Mono's own store: its update hook misses a CA that replaces one of the same name.
+  cert-sync --quiet /etc/ssl/certs/ca-certificates.crt >/dev/null 2>&1 || true
 fi
 grep -q "updates.example" /etc/hosts || echo "127.0.0.1 login.microsoftonline.com graph.microsoft.com updates.example" >> /etc/hosts
 dotnet build "$root/src/KalendarzOutlook.csproj" -c Release -nologo -v:q -clp:ErrorsOnly
