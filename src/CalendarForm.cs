@@ -18,7 +18,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using System.Text;

@@ -4,12 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Web;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace KalendarzOutlook
 {

@@ -10,12 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
-using System.Net.Http;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace KalendarzOutlook

@@ -4,12 +4,6 @@
  * process start value and a version string.
  */
 using System;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using Microsoft.Web.WebView2.Core;
 
 namespace KalendarzOutlook {
 /// <summary>Update metadata: release version, download address and expected hash.</summary>
