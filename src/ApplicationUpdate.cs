@@ -90,9 +90,8 @@ namespace KalendarzOutlook
                 // registration disposes the client on cancellation, which aborts an in-flight
                 // request or read.
                 linked.CancelAfter(TimeSpan.FromSeconds(30));
-                Action cancelClient = null;
                 using (var client = CreateClient())
-                using (linked.Token.Register(cancelClient = () => client.Dispose()))
+                using (linked.Token.Register(() => client.Dispose()))
                 using (var response = await GetAsync(client, HttpsUri(server, null), linked.Token))
                 using (var source = await response.Content.ReadAsStreamAsync())
                 using (var bounded = new MemoryStream())
@@ -176,9 +175,8 @@ namespace KalendarzOutlook
                     // Downloads get five minutes, against 30 seconds for the manifest, and the
                     // caller's token can still cancel earlier.
                     linked.CancelAfter(TimeSpan.FromMinutes(5));
-                    Action cancelClient = null;
                     using (var client = CreateClient())
-                    using (linked.Token.Register(cancelClient = () => client.Dispose()))
+                    using (linked.Token.Register(() => client.Dispose()))
                     using (var response = await GetAsync(client, release.Download, linked.Token))
                     using (var source = await response.Content.ReadAsStreamAsync())
                     using (var output = new FileStream(candidate, FileMode.CreateNew, FileAccess.Write))

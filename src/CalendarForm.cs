@@ -113,7 +113,7 @@ public sealed class CalendarForm : Form {
         trayIcon=new NotifyIcon();trayIcon.Icon=SystemIcons.Application;trayIcon.Text=L.T("Kalendarz Outlook");trayIcon.ContextMenuStrip=trayMenu;trayIcon.Visible=true;trayIcon.DoubleClick+=delegate{RestoreFromTray();};trayIcon.BalloonTipClicked+=delegate{if(updateBalloonActive)UpdateApplication(false);};
         // The startup check gets the running assembly version, the server reader, the check
         // routine, a callback on this form and the closing token, which stops it on exit.
-        startupUpdateCheck=new StartupUpdateCheck(System.Reflection.Assembly.GetExecutingAssembly().GetName().Version,ApplicationUpdate.ReadServer,ApplicationUpdate.CheckAsync,release=>NotifyStartupUpdate(release),closing.Token);
+        startupUpdateCheck=new StartupUpdateCheck(Assembly.GetExecutingAssembly().GetName().Version,ApplicationUpdate.ReadServer,ApplicationUpdate.CheckAsync,release=>NotifyStartupUpdate(release),closing.Token);
         // The check waits until the form is first shown instead of running during construction.
         Shown+=async delegate{await startupUpdateCheck.CheckAsync();};
         var top=new Panel(){Dock=DockStyle.Top,Height=64,BackColor=Color.FromArgb(15,108,189),Padding=new Padding(18,11,18,9)};

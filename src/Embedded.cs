@@ -128,7 +128,7 @@ namespace KalendarzOutlook
                     view.CoreWebView2.Navigate(address.AbsoluteUri);
                     return await pending.Task;
                 }
-                catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+                catch (WebView2RuntimeNotFoundException)
                 {
                     // Dropping the task lets a later run try again once the runtime is installed.
                     initialization = null;

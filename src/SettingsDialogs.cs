@@ -60,7 +60,7 @@ namespace KalendarzOutlook
         /// system entry) yields "system" and index 2 yields "en". Both sequences must stay in the
         /// same order.
         /// </summary>
-        static readonly string[] languageValues = new string[] { "system", "pl", "en", "de" };
+        static readonly string[] languageValues = new string[] { L.SystemLanguage, "pl", "en", "de" };
         readonly NumericUpDown fontSize = new NumericUpDown(); readonly CheckBox bold = new CheckBox();
         readonly ComboBox refresh = new ComboBox(); readonly NumericUpDown days = new NumericUpDown();
         readonly CheckBox automaticStartup = new CheckBox(); readonly CheckBox startFullscreen = new CheckBox(), autoScrollEnabled = new CheckBox();
@@ -120,7 +120,7 @@ namespace KalendarzOutlook
             bool scrollEnabled, int scrollSeconds, bool smoothScroll)
             : this(listView, alternating, customColor, showDescriptions, eventFontSize, boldEvents, refreshMinutes, daysForward,
                 darkTheme, automaticStartupEnabled, startFullscreenEnabled, scrollEnabled, scrollSeconds, smoothScroll,
-                "https://updates.example/downloads/update.json") { }
+                ApplicationUpdate.DefaultServer) { }
         public SettingsDialog(bool listView, bool alternating, Color customColor, bool showDescriptions, float eventFontSize,
             bool boldEvents, int refreshMinutes, int daysForward, bool darkTheme, bool? automaticStartupEnabled, bool startFullscreenEnabled,
             bool scrollEnabled, int scrollSeconds, bool smoothScroll, string server)
@@ -249,7 +249,7 @@ namespace KalendarzOutlook
             // rows beyond that scroll. The window is then moved so its edges stay inside the
             // working area.
             Shown += delegate {
-                Rectangle r = Screen.FromControl(Owner ?? (Control)this).WorkingArea;
+                Rectangle r = Screen.FromControl(Owner ?? this).WorkingArea;
                 int chrome = Height - ClientSize.Height;
                 ClientSize = new Size(ClientSize.Width, Math.Min(ClientSize.Height, Math.Max(260, r.Height - chrome - 24)));
                 Location = new Point(Math.Max(r.Left, Math.Min(Left, r.Right - Width)), Math.Max(r.Top, Math.Min(Top, r.Bottom - Height)));
