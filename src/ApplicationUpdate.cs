@@ -358,7 +358,7 @@ namespace KalendarzOutlook
             string newFile = null, backup = null;
             UpdatePlan plan = null;
             var replaced = false;
-            var commandStarted = false;
+            var restartOnFailure = false;
             var launched = false;
             try
             {
@@ -386,7 +386,7 @@ namespace KalendarzOutlook
                 // From here on, any failure restarts the application. Earlier failures, such as
                 // the old process still running or the target having changed, only show the
                 // message.
-                commandStarted = true;
+                restartOnFailure = true;
                 var version = Version.Parse(plan.Version);
                 ValidateCandidate(plan.Candidate, version, plan.NewHash);
                 if (version <= AssemblyName.GetAssemblyName(plan.Target).Version)
@@ -412,7 +412,7 @@ namespace KalendarzOutlook
                 // launch. If the swap happened, the backup is copied back over the target. Either
                 // way the application is started again, and any error there is swallowed so the
                 // message below is still shown.
-                if (!launched && commandStarted && plan != null)
+                if (!launched && restartOnFailure && plan != null)
                 {
                     try
                     {

@@ -57,7 +57,7 @@ namespace KalendarzOutlook
         /// failure so the next run retries.
         /// </summary>
         private Task initialization;
-        private Func<Uri, string> localPage;
+        private Func<Uri, string> pageProvider;
         private Uri expectedPage;
         private string channel;
         private bool disposed;
@@ -93,7 +93,7 @@ namespace KalendarzOutlook
             if (completion != null) throw new InvalidOperationException(L.T("Trwa już łączenie z Microsoft."));
             if (disposed) throw new ObjectDisposedException("EmbeddedLogin");
             completion = new TaskCompletionSource<string>();
-            localPage = pageProvider;
+            this.pageProvider = pageProvider;
             expectedPage = callback;
             channel = messageChannel;
             activeNavigations.Clear();
@@ -154,7 +154,7 @@ namespace KalendarzOutlook
                         view.CoreWebView2.Navigate("about:blank");
                     }
                     panel.Visible = false;
-                    localPage = null;
+                    pageProvider = null;
                     expectedPage = null;
                     activeNavigations.Clear();
                     completion = null;
@@ -231,7 +231,7 @@ namespace KalendarzOutlook
             try
             {
                 Uri uri = new Uri(args.Request.Uri);
-                string html = localPage != null && args.Request.Method == "GET" ? localPage(uri) : null;
+                string html = pageProvider != null && args.Request.Method == "GET" ? pageProvider(uri) : null;
                 if (html == null)
                 {
                     args.Response = view.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "Not Found", "");

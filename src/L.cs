@@ -38,7 +38,7 @@ namespace KalendarzOutlook
         /// Any code other than de or en uses Polish formatting.
         /// </summary>
         public static CultureInfo Culture { get { return CultureInfo.GetCultureInfo(Code == "de" ? "de-DE" : Code == "en" ? "en-GB" : "pl-PL"); } }
-        private static string Preference { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "KalendarzOutlook", "language.txt"); } }
+        private static string PreferencePath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "KalendarzOutlook", "language.txt"); } }
 
         private static Dictionary<string, Dictionary<string, string>> ReadLanguages()
         {
@@ -72,7 +72,7 @@ namespace KalendarzOutlook
 
         public static void Load(string preferencePath = null)
         {
-            string path = preferencePath ?? Preference;
+            string path = preferencePath ?? PreferencePath;
             // Trim removes a trailing newline. A missing or unreadable file leaves the setting at
             // "system".
             try { Use(File.Exists(path) ? File.ReadAllText(path).Trim() : SystemLanguage); }
@@ -83,7 +83,7 @@ namespace KalendarzOutlook
         public static void Save(string value, string preferencePath = null)
         {
             if (!IsSupported(value) && value != SystemLanguage) throw new ArgumentException("language");
-            string path = preferencePath ?? Preference;
+            string path = preferencePath ?? PreferencePath;
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             string temporary = path + ".new";
             // Writing to a ".new" file first and then replacing or moving it means a failed write

@@ -130,7 +130,7 @@ internal sealed class MonitorPlacement : IDisposable {
             bool wasVisible = form.Visible;
             // A fullscreen window that is minimized at this moment stays minimized; otherwise the
             // saved windowed state is reapplied.
-            FormWindowState minimizedState = form.WindowState == FormWindowState.Minimized ? FormWindowState.Minimized : windowedState;
+            FormWindowState targetState = form.WindowState == FormWindowState.Minimized ? FormWindowState.Minimized : windowedState;
             // Cleared before the PlaceWindow call below, so that call takes the windowed path.
             fullScreen = false;
             applyingPlacement = true;
@@ -141,7 +141,7 @@ internal sealed class MonitorPlacement : IDisposable {
                 form.WindowState = FormWindowState.Normal;
                 form.FormBorderStyle = windowBorder;
                 form.Bounds = windowedBounds;
-                form.WindowState = minimizedState;
+                form.WindowState = targetState;
                 lastVisibleState = windowedState;
                 // A form that was hidden in the tray stays hidden after these changes.
                 if (!wasVisible) form.Hide();
