@@ -12,6 +12,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Windows.Forms;
 
@@ -45,9 +46,9 @@ namespace KalendarzOutlook
             // DataContractJsonSerializer keeps the leading and trailing spaces of the keys, which
             // the prefix and suffix texts need; Mono's JavaScriptSerializer trims them.
             using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("I18n.languages.json"))
-                return (Dictionary<string, Dictionary<string, string>>)new System.Runtime.Serialization.Json.DataContractJsonSerializer(
+                return (Dictionary<string, Dictionary<string, string>>)new DataContractJsonSerializer(
                     typeof(Dictionary<string, Dictionary<string, string>>),
-                    new System.Runtime.Serialization.Json.DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true }).ReadObject(stream);
+                    new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true }).ReadObject(stream);
         }
 
         private static bool IsSupported(string value)
