@@ -108,16 +108,14 @@ namespace KalendarzOutlook.Tests
             using (var archive = ZipFile.Open(empty, ZipArchiveMode.Create)) archive.CreateEntryFromFile(NewBuild, "bin/KalendarzOutlook.exe");
             Assert.Equal("1.29.0.0", Plan(ApplicationUpdate.PrepareLocal(zip, target, CancellationToken.None, stage)).Version);
             Assert.Equal(ApplicationUpdate.HashFile(NewBuild), Plan(ApplicationUpdate.PrepareLocal(NewBuild, target, CancellationToken.None, stage)).NewHash);
+            File.Copy(zip, Path.ChangeExtension(zip, ".txt"));
             foreach (var refused in new[]
             {
                 new[] { empty, "Paczka nie zawiera pliku KalendarzOutlook.exe." },
                 new[] { Current, "Wybrany plik nie jest nowszy od uruchomionej wersji aplikacji." },
                 new[] { Path.ChangeExtension(zip, ".txt"), "Wybierz paczkę ZIP lub plik EXE." },
             })
-            {
-                File.Copy(zip, Path.ChangeExtension(zip, ".txt"), true);
                 Assert.Equal(refused[1], Assert.Throws<InvalidDataException>(() => ApplicationUpdate.PrepareLocal(refused[0], target, CancellationToken.None, stage)).Message);
-            }
             Assert.Equal(2, Directory.GetFiles(stage, "candidate.exe", SearchOption.AllDirectories).Length);
         }
 
