@@ -21,6 +21,7 @@ sleep 2
 export DISPLAY=:97 HOME="$work/home" KALENDARZ_EVENTS="$work/events.json" KALENDARZ_UPDATES="$work/updates" KALENDARZ_NEWER="$work/newer"
 export LD_LIBRARY_PATH="$root/stubs/user32${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" MONO_IOMAP=all
 rc=0
-mono "$runner" "$root/tests/KalendarzOutlook.Tests/bin/Release/net48/KalendarzOutlook.Tests.dll" -noshadow -parallel none -xml "$work/results.xml" "$@" || rc=$?
+# -noappdomain: unloading a test domain under Mono aborts the tests' UI thread and can hang at the end.
+mono "$runner" "$root/tests/KalendarzOutlook.Tests/bin/Release/net48/KalendarzOutlook.Tests.dll" -noshadow -noappdomain -parallel none -xml "$work/results.xml" "$@" || rc=$?
 [ -f "$work/results.xml" ] && python3 -c 'import sys, xml.etree.ElementTree as t; a = t.parse(sys.argv[1]).getroot().find("assembly"); print("tests: %s passed, %s failed" % (a.get("passed"), int(a.get("failed")) + int(a.get("errors"))))' "$work/results.xml"
 exit $rc
